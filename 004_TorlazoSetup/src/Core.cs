@@ -278,6 +278,13 @@ namespace Torlazo.Setup
                     if (File.Exists(destination)) File.Delete(destination);
                     File.Move(staging, destination);
                 }
+                // The launch stub and the uninstaller go beside Launcher, where the shortcuts and
+                // the registration point.
+                foreach (var name in new[] { "Torlazo.exe", UninstallerName })
+                {
+                    SafePath(Path.Combine(directory, name));
+                    File.WriteAllBytes(Path.Combine(directory, name), ResourceBytes(name));
+                }
             }
             else if (progress != null) progress(0.95, "Keeping your newer launcher " + installed);
             var exe = Path.Combine(directory, "Torlazo.exe");
