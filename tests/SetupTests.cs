@@ -16,10 +16,10 @@ public class SetupTests
         return new Options { Directory = directory, Desktop = false, StartMenu = false, Register = register };
     }
 
-    static string Installed(bool register = false)
+    static string Installed()
     {
         string directory = Path.Combine(Support.Temporary(), "Torlazo");
-        Core.Install(Options(directory, register), null);
+        Core.Install(Options(directory, false), null);
         return directory;
     }
 

@@ -208,7 +208,8 @@ int QueryFullProcessImageName(void *handle, uint32_t flags, wchar *name, int *le
 int CloseHandle(void *handle)
 {
     pthread_mutex_lock(&lock);
-    int slot = Find(handle, Job) >= 0 ? Find(handle, Job) : Find(handle, Process);
+    int slot = Find(handle, Job);
+    if (slot < 0) slot = Find(handle, Process);
     if (slot >= 0 && handles[slot].Kind == Job && handles[slot].KillOnClose)
         for (int child = 0; child < childCount; child++)
             if (handles[slot].Members >> child & 1 && !children[child].Exited) kill(children[child].Pid, SIGKILL);
