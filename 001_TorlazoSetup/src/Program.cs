@@ -33,6 +33,8 @@ namespace Torlazo.Setup
                 else if (a.StartsWith("/capture=")) options.Capture = arg.Substring(9);
             }
 
+            // This Main is the setup, which only installs; removal is the job of the uninstaller
+            // that Install writes beside Launcher and UninstallString names.
             bool uninstall = false;
             if (options.Directory == null) options.Directory = Core.DefaultDirectory;
 

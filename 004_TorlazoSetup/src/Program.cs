@@ -33,6 +33,8 @@ static class Program
             else if (arg == "/noregister") { options.Register = false; }
             else if (arg.StartsWith("/capture=")) { options.Capture = raw.Substring(9); }
         }
+        // This Main is the uninstaller, "Uninstall Torlazo.exe", which UninstallString names; the
+        // setup, TorlazoSetup.exe, has its own Main with uninstall off.
         var uninstall = true;
         options.Directory ??= System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
         if (silent)
