@@ -156,7 +156,7 @@ internal static class LauncherUpdate {
     using(var f=new FileStream(tmp,FileMode.Create,FileAccess.Write,FileShare.None,4096,FileOptions.WriteThrough)){var b=new UTF8Encoding(false).GetBytes(text);f.Write(b,0,b.Length);f.Flush(true);}
     if(File.Exists(path))File.Replace(tmp,path,null);else File.Move(tmp,path);
   }
-  static System.Collections.Generic.Dictionary<string,object> Journal;
+  static Dictionary<string,object> Journal;
   static bool Mutating;
   static void SaveJournal(string phase) { Journal["phase"]=phase; Durable(Path.Combine(Tx,"journal.json"),Json.Serialize(Journal)); }
   static void Log(string code) { if(!Mutating)return;Safe(Path.Combine(Tx,"update.log"));File.AppendAllText(Path.Combine(Tx,"update.log"),DateTime.UtcNow.ToString("o")+" "+code+Environment.NewLine); }
@@ -175,11 +175,11 @@ internal static class LauncherUpdate {
   const uint WAIT_TIMEOUT=0x00000102;
   [System.Runtime.InteropServices.DllImport("kernel32.dll")]static extern bool CloseHandle(IntPtr handle);
   [System.Runtime.InteropServices.DllImport("kernel32.dll")]static extern uint WaitForSingleObject(IntPtr handle,uint milliseconds);
-  [System.Runtime.InteropServices.DllImport("kernel32.dll",CharSet=System.Runtime.InteropServices.CharSet.Unicode,SetLastError=true)]static extern bool QueryFullProcessImageName(IntPtr process,uint flags,System.Text.StringBuilder name,ref int length);
+  [System.Runtime.InteropServices.DllImport("kernel32.dll",CharSet=System.Runtime.InteropServices.CharSet.Unicode,SetLastError=true)]static extern bool QueryFullProcessImageName(IntPtr process,uint flags,StringBuilder name,ref int length);
   [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential,CharSet=System.Runtime.InteropServices.CharSet.Unicode)]struct StartupInfo{internal int Size;internal string Reserved,Desktop,Title;internal int X,Y,XSize,YSize,XChars,YChars,Fill,Flags;internal short Show,ReservedSize;internal IntPtr ReservedPtr,Input,Output,Error;}
   struct StartupEx{internal StartupInfo Startup;internal IntPtr Attributes;}
   struct ProcessInfo{internal IntPtr Process,Thread;internal int Pid,Tid;}
-  [System.Runtime.InteropServices.DllImport("kernel32.dll",CharSet=System.Runtime.InteropServices.CharSet.Unicode,SetLastError=true)]static extern bool CreateProcess(string application,System.Text.StringBuilder command,IntPtr processSecurity,IntPtr threadSecurity,bool inheritHandles,uint flags,IntPtr environment,string directory,ref StartupEx startup,out ProcessInfo process);
+  [System.Runtime.InteropServices.DllImport("kernel32.dll",CharSet=System.Runtime.InteropServices.CharSet.Unicode,SetLastError=true)]static extern bool CreateProcess(string application,StringBuilder command,IntPtr processSecurity,IntPtr threadSecurity,bool inheritHandles,uint flags,IntPtr environment,string directory,ref StartupEx startup,out ProcessInfo process);
   struct BasicLimits{internal long ProcessTime,JobTime;internal uint Flags;internal UIntPtr MinWorking,MaxWorking;internal uint ProcessCount;internal UIntPtr Affinity;internal uint Priority,Scheduling;}
   struct IoCounters{internal ulong ReadOps,WriteOps,OtherOps,ReadBytes,WriteBytes,OtherBytes;}
   struct ExtendedLimits{internal BasicLimits Basic;internal IoCounters Io;internal UIntPtr ProcessMemory,JobMemory,PeakProcessMemory,PeakJobMemory;}
@@ -189,7 +189,7 @@ internal static class LauncherUpdate {
   [System.Runtime.InteropServices.DllImport("kernel32.dll",SetLastError=true)]static extern bool UpdateProcThreadAttribute(IntPtr list,uint flags,IntPtr attribute,IntPtr value,IntPtr size,IntPtr previous,IntPtr returned);
   [System.Runtime.InteropServices.DllImport("kernel32.dll")]static extern void DeleteProcThreadAttributeList(IntPtr list);
   static IntPtr ChildJob=IntPtr.Zero;
-  static System.Diagnostics.Process Spawned;
+  static Process Spawned;
   static void JobLimit(bool killOnClose) {
     var info=new ExtendedLimits();info.Basic.Flags=0x00001000|(killOnClose?0x00002000u:0);
     Require(SetInformationJobObject(ChildJob,9,ref info,System.Runtime.InteropServices.Marshal.SizeOf(typeof(ExtendedLimits))),"child_job_failed");
@@ -208,7 +208,7 @@ internal static class LauncherUpdate {
       Require(UpdateProcThreadAttribute(list,0,new IntPtr(0x0002000D),jobValue,new IntPtr(IntPtr.Size),IntPtr.Zero,IntPtr.Zero),"child_job_failed");
       var startup=new StartupEx();startup.Startup.Size=System.Runtime.InteropServices.Marshal.SizeOf(typeof(StartupEx));startup.Attributes=list;
       var exe=Path.Combine(Install,"Torlazo.exe");
-      Require(CreateProcess(exe,new System.Text.StringBuilder("\""+exe+"\" "+arguments),IntPtr.Zero,IntPtr.Zero,false,0x08080000,IntPtr.Zero,Install,ref startup,out info),"launch_failed");created=true;
+      Require(CreateProcess(exe,new StringBuilder("\""+exe+"\" "+arguments),IntPtr.Zero,IntPtr.Zero,false,0x08080000,IntPtr.Zero,Install,ref startup,out info),"launch_failed");created=true;
       // Reading Handle makes the Process keep its own handle, so exit and start time stay readable
       // after info.Process is closed below.
       var child=Process.GetProcessById(info.Pid);IntPtr handle=child.Handle;handedOver=true;return child;
@@ -231,10 +231,10 @@ internal static class LauncherUpdate {
       IntPtr handle=p.Handle;uint wait=WaitForSingleObject(handle,0);
       if(wait==0){p.Dispose();return null;}
       Require(wait==WAIT_TIMEOUT,"wrong_parent");
-      var name=new System.Text.StringBuilder(32768);int capacity=name.Capacity;
+      var name=new StringBuilder(32768);int capacity=name.Capacity;
       // A failed name query on a process that just exited counts as gone, not as the wrong parent.
       if(!QueryFullProcessImageName(handle,0,name,ref capacity)){if(WaitForSingleObject(handle,0)==0){p.Dispose();return null;}throw new Fault("wrong_parent");}
-      Require(string.Equals(System.IO.Path.GetFullPath(name.ToString()),System.IO.Path.Combine(Install,"Torlazo.exe"),StringComparison.OrdinalIgnoreCase),"wrong_parent");return p;
+      Require(string.Equals(Path.GetFullPath(name.ToString()),Path.Combine(Install,"Torlazo.exe"),StringComparison.OrdinalIgnoreCase),"wrong_parent");return p;
     } catch(InvalidOperationException) {
       p.Dispose();return null;
     } catch(System.ComponentModel.Win32Exception e) {
@@ -323,7 +323,7 @@ internal static class LauncherUpdate {
     // Worked example: new files 100+20 MB, existing 90+20 MB, largest 100 MB. Need 4 MiB + 120 +
     // 110 + 200 MB: stage plus backup plus two temporary copies of the largest file.
     Require(new DriveInfo(Path.GetPathRoot(Install)).AvailableFreeSpace>=checked(required+maxFile*2L),"disk_space");
-    string token;using(var rng=new System.Security.Cryptography.RNGCryptoServiceProvider()){var r=new byte[16];rng.GetBytes(r);token=Hex(r);}
+    string token;using(var rng=new RNGCryptoServiceProvider()){var r=new byte[16];rng.GetBytes(r);token=Hex(r);}
     // The dictionary's "prepared" is overwritten at once: the first durable phase is "staging". A
     // crash while extracting or backing up is therefore retired without a rollback.
     Journal=new Dictionary<string,object>{{"schema",1},{"phase","prepared"},{"token",token},{"envelope",p.Envelope},{"prior",prior},{"child_pid",0},{"child_start","0"}};SaveJournal("staging");
@@ -353,7 +353,7 @@ internal static class LauncherUpdate {
         var ack=Parse(ReadBounded(file,4096));Fields(ack,"version","sequence","pid");
         if(Str(ack["version"])==p.Version && Num(ack["sequence"])==p.Sequence && Num(ack["pid"])==Spawned.Id)return true;
       }catch(Fault e){if(e.Code=="reparse_path")throw;}catch(IOException){}catch(ArgumentException){}
-      System.Threading.Thread.Sleep(100);
+      Thread.Sleep(100);
     }
     return false;
   }
@@ -428,8 +428,7 @@ internal static class LauncherUpdate {
       throw new Fault("invalid_json");
     }
     void Value() {
-      // Depth 20 matches the serializer's RecursionLimit.
-      White();Require(++Depth<=20 && P<S.Length,"invalid_json");char c=S[P];
+      White();Require(++Depth<=Json.RecursionLimit && P<S.Length,"invalid_json");char c=S[P];
       if(c=='{'){P++;White();var keys=new HashSet<string>(StringComparer.Ordinal);if(P<S.Length&&S[P]=='}')P++;else while(true){Require(keys.Add(Text()),"duplicate_json_key");Take(':');Value();White();Require(P<S.Length,"invalid_json");char n=S[P++];if(n=='}')break;Require(n==',',"invalid_json");}}
       else if(c=='['){P++;White();if(P<S.Length&&S[P]==']')P++;else while(true){Value();White();Require(P<S.Length,"invalid_json");char n=S[P++];if(n==']')break;Require(n==',',"invalid_json");}}
       else if(c=='"')Text();
