@@ -102,7 +102,7 @@ internal static class TorlazoLaunch
         Require(InstalledVersion(bundle) == binaryVersion, "Launcher bundle version does not match its manifest.");
         // A newer cache is kept rather than downgraded to the installed copy.
         Version cacheVersion = InstalledVersion(cache); if (cacheVersion != null && cacheVersion > binaryVersion) { Require(Complete(cache), "The newer launcher cache is incomplete. Its files were preserved."); return; }
-        bool mutable = false; foreach (Entry e in entries) if (!Matches(Path.Combine(cache, e.Name), e)) mutable = true; if (!mutable) return;
+        bool stale = false; foreach (Entry e in entries) if (!Matches(Path.Combine(cache, e.Name), e)) stale = true; if (!stale) return;
         // Checked again after creation, because a link could be placed between the first check and
         // CreateDirectory.
         EnsureNotRunning(Path.Combine(cache, "Torlazo.exe")); Safe(cache); Directory.CreateDirectory(cache); Safe(cache);
