@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Reflection;
 using System.Windows;
-using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 
 namespace Torlazo.Setup

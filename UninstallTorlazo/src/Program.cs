@@ -4,12 +4,7 @@ using System;
 using System.IO;
 using System.Reflection;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Media.Animation;
-using System.Windows.Media.Effects;
 using System.Windows.Shapes;
-using System.Windows.Threading;
-using Microsoft.Win32;
 
 static class Program
 {
@@ -88,7 +83,7 @@ static class Program
         try { File.WriteAllText(path, DateTime.Now.ToString("u") + Environment.NewLine + error); } catch { }
         if (!quietErrors)
         {
-            try { System.Windows.MessageBox.Show("Torlazo Setup ran into a problem and has to close.\n\n" + (error == null ? "" : error.Message) + "\n\nDetails: " + path, "Torlazo Setup", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error); } catch { }
+            try { MessageBox.Show("Torlazo Setup ran into a problem and has to close.\n\n" + (error == null ? "" : error.Message) + "\n\nDetails: " + path, "Torlazo Setup", MessageBoxButton.OK, MessageBoxImage.Error); } catch { }
         }
     }
 }
