@@ -436,13 +436,13 @@ namespace Torlazo.Setup
             // Finds the desktop's shell window. It is null when no desktop shell is running.
             object browser = windows.FindWindowSW(ref location, ref hwnd, swcDesktop, out found, swfNoActivate);
             if (browser == null) throw new InstallerException("Open Torlazo from the Start menu to play.");
-            var guid = new Guid("4C96BE40-915C-11CF-99D3-00AA004AE837");
+            var browserService = new Guid("4C96BE40-915C-11CF-99D3-00AA004AE837");
             var iid = typeof(ShellBrowser).GUID;
             var services = (ShellServices)browser;
-            var shell = (ShellBrowser)services.QueryService(ref guid, ref iid);
-            var viewIid = new Guid("00020400-0000-0000-C000-000000000046");
+            var shell = (ShellBrowser)services.QueryService(ref browserService, ref iid);
+            var dispatchIid = new Guid("00020400-0000-0000-C000-000000000046");
             var view = shell.QueryActiveShellView();
-            dynamic background = view.GetItemObject(0, ref viewIid);
+            dynamic background = view.GetItemObject(0, ref dispatchIid);
             dynamic application = background.Application;
             // ShellExecute runs inside the desktop shell's process, so the game gets that
             // process's token, not the setup's.
