@@ -23,13 +23,13 @@ namespace Torlazo.Setup
                 // Only the comparison copy is lowercased; values are cut from the original
                 // argument so folder case is kept, e.g. "/DIR=C:\Apps" gives "C:\Apps". Unknown
                 // switches are ignored.
-                string a = arg.ToLowerInvariant();
-                if (a == "/silent" || a == "/s") silent = true;
-                else if (a.StartsWith("/dir=")) options.Directory = arg.Substring(5);
-                else if (a == "/nodesktop") options.Desktop = false;
-                else if (a == "/nostartmenu") options.StartMenu = false;
-                else if (a == "/noregister") options.Register = false;
-                else if (a.StartsWith("/capture=")) options.Capture = arg.Substring(9);
+                string lower = arg.ToLowerInvariant();
+                if (lower == "/silent" || lower == "/s") silent = true;
+                else if (lower.StartsWith("/dir=")) options.Directory = arg.Substring(5);
+                else if (lower == "/nodesktop") options.Desktop = false;
+                else if (lower == "/nostartmenu") options.StartMenu = false;
+                else if (lower == "/noregister") options.Register = false;
+                else if (lower.StartsWith("/capture=")) options.Capture = arg.Substring(9);
             }
 
             // This Main is the setup, which only installs; removal is the job of the uninstaller
