@@ -282,8 +282,9 @@ namespace Torlazo.Setup
                 // the registration point.
                 foreach (var name in new[] { "Torlazo.exe", UninstallerName })
                 {
-                    SafePath(Path.Combine(directory, name));
-                    File.WriteAllBytes(Path.Combine(directory, name), ResourceBytes(name));
+                    var path = Path.Combine(directory, name);
+                    SafePath(path);
+                    File.WriteAllBytes(path, ResourceBytes(name));
                 }
             }
             else if (progress != null) progress(0.95, "Keeping your newer launcher " + installed);
